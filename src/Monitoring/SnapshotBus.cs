@@ -1,5 +1,6 @@
 using SystemMonitor.Hardware;
 using SystemMonitor.Models;
+using SystemMonitor.Services;
 
 namespace SystemMonitor.Monitoring;
 

@@ -26,7 +26,7 @@ public sealed class RemoteCollectorService : BackgroundService
     {
         // Yield so that host startup does not wait on the first network poll.
         await Task.Yield();
-        var builder = new SnapshotBuilder(playbackMode: false);
+        var builder = new SnapshotBuilder(local: false);
         var interval = TimeSpan.FromSeconds(1);
 
         AppLog.Info($"remote collector started: tab='{_tab.Id}'");
