@@ -298,7 +298,7 @@ public sealed class AlertService
     }
 
     /// <summary>Flip the master switches. Turning the engine off wipes live state so nothing stays active.</summary>
-    public void UpdateSettings(bool? enabled, bool? sound)
+    public void UpdateSettings(bool? enabled = null, bool? sound = null)
     {
         lock (_gate)
         {

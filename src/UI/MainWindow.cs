@@ -42,8 +42,8 @@ internal sealed class MainWindow : Form
     }
 
     /// <summary>
-    /// Waits for the server, then for the browser engine, then opens the page. The engine starts
-    /// once the window's handle exists, so a window hidden at start loads on its first Show.
+    /// Waits for the server, then for the browser engine, then opens the page. A failure is logged
+    /// and shown in place of the page.
     /// </summary>
     private async Task NavigateWhenReadyAsync(Task serverReady)
     {

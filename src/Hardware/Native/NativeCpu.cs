@@ -8,7 +8,7 @@ namespace SystemMonitor.Hardware.Native;
 
 /// <summary>
 /// CPU load and clock per logical processor from PDH counters, and the core map (efficiency class
-/// per logical processor) from GetLogicalProcessorInformationEx. Windows only: off Windows the
+/// per physical core) from GetLogicalProcessorInformationEx. Windows only: off Windows the
 /// query is never opened and every sample is empty.
 /// </summary>
 public sealed class NativeCpu : IDisposable
@@ -24,8 +24,8 @@ public sealed class NativeCpu : IDisposable
         public List<double> Loads = new(); // percent
         public List<double> Clocks = new(); // MHz
         /// <summary>
-        /// One entry per logical processor in order: (logical index, efficiency class). A class
-        /// above 0 marks a performance core; on non-hybrid CPUs every class is 0.
+        /// One entry per physical core in order: (core index, efficiency class). A class above 0
+        /// marks a performance core; on non-hybrid CPUs every class is 0.
         /// </summary>
         public IReadOnlyList<(int Index, int EfficiencyClass)> CoreMap = [];
     }
@@ -98,8 +98,8 @@ public sealed class NativeCpu : IDisposable
     }
 
     /// <summary>
-    /// Reads the processor-core records and lists their logical processors in (group, bit)
-    /// order, each with its core's efficiency class. Empty on failure.
+    /// Reads the processor-core records: one entry per core in (group, first bit) order, with its
+    /// efficiency class. Empty on failure.
     /// </summary>
     private static List<(int Index, int EfficiencyClass)> ReadCoreMap()
     {
@@ -112,7 +112,9 @@ public sealed class NativeCpu : IDisposable
             var buf = new byte[len];
             if (!GetLogicalProcessorInformationEx(RelationProcessorCore, buf, ref len)) return map;
 
-            var cpus = new List<(int Group, int Bit, int Class)>();
+            // One record per physical core, numbered as "CPU Core #N" counts cores: by the core's
+            // first logical processor.
+            var cores = new List<(int Group, int Bit, int Class)>();
             // Each record: Relationship (4), Size (4), then PROCESSOR_RELATIONSHIP: Flags (1),
             // EfficiencyClass (1), Reserved (20), GroupCount (2), then GROUP_AFFINITY entries at
             // record offset 32, each a pointer-sized mask plus Group (2) and Reserved (6).
@@ -121,22 +123,15 @@ public sealed class NativeCpu : IDisposable
             {
                 var size = (int)BitConverter.ToUInt32(buf, off + 4);
                 if (size <= 0) break;
-                int cls = buf[off + 9];
-                int groups = BitConverter.ToUInt16(buf, off + 30);
-                for (var g = 0; g < groups; g++)
-                {
-                    var at = off + 32 + g * (maskSize + 8);
-                    if (at + maskSize + 2 > len) break;
-                    var mask = maskSize == 8 ? BitConverter.ToUInt64(buf, at) : BitConverter.ToUInt32(buf, at);
-                    int group = BitConverter.ToUInt16(buf, at + maskSize);
-                    for (var bit = 0; bit < maskSize * 8; bit++)
-                        if ((mask & (1UL << bit)) != 0) cpus.Add((group, bit, cls));
-                }
+                var at = off + 32;
+                if (at + maskSize + 2 > len) break;
+                var mask = maskSize == 8 ? BitConverter.ToUInt64(buf, at) : BitConverter.ToUInt32(buf, at);
+                cores.Add((BitConverter.ToUInt16(buf, at + maskSize), System.Numerics.BitOperations.TrailingZeroCount(mask), buf[off + 9]));
                 off += size;
             }
 
             var index = 0;
-            foreach (var c in cpus.OrderBy(c => c.Group).ThenBy(c => c.Bit))
+            foreach (var c in cores.OrderBy(c => c.Group).ThenBy(c => c.Bit))
                 map.Add((index++, c.Class));
         }
         catch (Exception ex) { AppLog.Debug("core map unavailable: " + ex.Message); }
