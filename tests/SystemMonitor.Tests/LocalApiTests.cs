@@ -33,6 +33,14 @@ public sealed class LocalApiTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Root_serves_the_dashboard_page()
+    {
+        var r = await _host.Http.GetAsync("/");
+        Assert.Equal("text/html", r.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("/api/alerts/rules", await r.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Local_collection_fills_snapshot_history_and_debug()
     {
         var cpu = await _host.GetJsonAsync("/api/cpu");
