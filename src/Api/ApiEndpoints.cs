@@ -176,7 +176,7 @@ public static class ApiEndpoints
                 if (s is null) return Results.NotFound(new { error = $"unknown key '{key}'" });
                 return Results.Json(new { minutes = m, series = new[] { SeriesDto(s.Value.k, s.Value.unit, s.Value.pts) } }, JsonOpts.Default);
             }
-            var all = tab.History.SnapshotWindow(null);
+            var all = tab.History.SnapshotWindow(null, m);
             var list = all.Select(kv => SeriesDto(kv.Key, Units.ForMetricKey(kv.Key), kv.Value));
             return Results.Json(new { minutes = m, series = list }, JsonOpts.Default);
         });

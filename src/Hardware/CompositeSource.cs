@@ -175,6 +175,8 @@ public sealed class CompositeSource : IHardwareSource
         // Each LHM GPU takes at most one native node. Appended native nodes are marked too, so a
         // later native GPU is never merged into one.
         var alreadyMatched = new HashSet<HardwareDto>();
+        // Shared by every GPU, so injected identifiers stay unique across GPUs.
+        int i = 0;
         foreach (var ng in native.Where(h => h.Type.StartsWith("gpu-")))
         {
             // First look for a name match across all GPU vendors, then fall back to the first
@@ -190,7 +192,6 @@ public sealed class CompositeSource : IHardwareSource
             }
 
             alreadyMatched.Add(lhmGpu);
-            int i = 0;
             foreach (var s in ng.Sensors)
             {
                 // Duplicates are found by type plus a trimmed, case-insensitive name, so "GPU Core

@@ -143,9 +143,9 @@ public sealed class HistoryStore
             Append(key, snap.Timestamp, value);
     }
 
-    public Dictionary<string, HistoryPoint[]> SnapshotWindow(IEnumerable<string>? keys = null)
+    public Dictionary<string, HistoryPoint[]> SnapshotWindow(IEnumerable<string>? keys = null, int? minutes = null)
     {
-        var cutoff = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - DurationMin * 60L;
+        var cutoff = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - (minutes ?? DurationMin) * 60L;
         var dict = new Dictionary<string, HistoryPoint[]>();
         foreach (var (key, m) in _metrics)
             if (keys is null || keys.Contains(key))

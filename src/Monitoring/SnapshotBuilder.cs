@@ -190,7 +190,7 @@ public sealed class SnapshotBuilder
 
     private static List<PerCoreInfo> BuildPerCore(CoreBuckets buckets, List<FlatSensor> cpuSensors)
     {
-        // key = (type, number) -> info, number = trailing number of the sensor name.
+        // key = (type, number) -> info, number = core number of the sensor name.
         var cores = new Dictionary<(string Type, int Num), PerCoreInfo>();
 
         void Ensure(string kind, int x, string name)
@@ -560,7 +560,9 @@ public sealed class SnapshotBuilder
 
     // --- Shared regexes (compiled once) ------------------------------------
 
-    private static readonly Regex CoreNumberRx = new(@"(\d+)\s*$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    /// <summary>Core number: the trailing number, or the one before a trailing thread number
+    /// ("Core #3 Thread #1" → 3).</summary>
+    private static readonly Regex CoreNumberRx = new(@"(\d+)(?:\s*thread\s*#?\s*\d+)?\s*$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private static readonly Regex CoreMaxRx = new(@"^core\s*max$|tctl|tdie", RegexOptions.Compiled | RegexOptions.IgnoreCase);
     /// <summary>
     /// Matches only a name that is exactly "core", optionally prefixed with "gpu" and spaces or

@@ -10,7 +10,7 @@ public static class Units
     public static string ForSensorType(string sensorType) => sensorType switch
     {
         "Temperature" => "°C",
-        "Load" or "Level" or "Factor" => "%",
+        "Load" or "Level" or "Control" => "%",
         "Voltage" => "V",
         "Clock" => "MHz",
         "Frequency" => "Hz",

@@ -14,6 +14,7 @@ namespace SystemMonitor.Services;
 public sealed class GameModeService : BackgroundService
 {
     private readonly object _gate = new();
+    private readonly object _applyGate = new();
     private readonly AppConfig _config;
     private readonly CollectorService? _collector;
     private readonly Func<IEnumerable<string>> _runningProcesses;
@@ -96,8 +97,9 @@ public sealed class GameModeService : BackgroundService
         }
 
         // The collector calls and subscribers run outside _gate, so readers of Trigger on other
-        // threads are not blocked by them.
-        Apply(now);
+        // threads are not blocked by them. Apply reads Active under its own lock, so the latest
+        // decision is the one applied last.
+        lock (_applyGate) Apply(Active);
         try { Changed?.Invoke(); }
         catch (Exception ex) { AppLog.Debug("game mode notify failed: " + ex.Message); }
     }

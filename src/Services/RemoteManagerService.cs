@@ -83,13 +83,14 @@ public sealed class RemoteManagerService : IHostedService
 
         var rc = new RemoteConfig
         {
-            Id = NextId(),
             Name = string.IsNullOrWhiteSpace(name) ? new Uri(norm).Host : name.Trim(),
             Url = norm
         };
 
         lock (_gate)
         {
+            // The id is taken under the lock, so concurrent adds never share one.
+            rc.Id = NextId();
             _config.Remotes.Add(rc);
             StartLocked(rc);
             _tabs.SetRemoteOrder(_config.Remotes.Select(r => r.Id).ToList());

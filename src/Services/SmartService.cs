@@ -193,7 +193,8 @@ public sealed class SmartService
         using (var mo = new System.Management.ManagementObjectSearcher(
                    "SELECT Index, PNPDeviceID, SerialNumber FROM Win32_DiskDrive"))
         {
-            foreach (System.Management.ManagementObject d in mo.Get().Cast<System.Management.ManagementObject>())
+            using var found = mo.Get();
+            foreach (System.Management.ManagementObject d in found.Cast<System.Management.ManagementObject>())
             {
                 using (d)
                 {

@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using SystemMonitor.Configuration;
+using SystemMonitor.Services;
 
 namespace SystemMonitor.Tests;
 
@@ -57,6 +59,11 @@ public sealed class LocalApiTests : IAsyncLifetime
         Assert.Equal("cpu.load", series[0].GetProperty("key").GetString());
         Assert.True(series[0].GetProperty("points").GetInt32() > 0);
         Assert.Equal(HttpStatusCode.NotFound, (await _host.Http.GetAsync("/api/history?key=nope")).StatusCode);
+        // Without a key every series keeps to the asked window too.
+        var history = _host.App.Services.GetRequiredService<TabRegistry>().Resolve("local")!.History;
+        history.Append("test.load", DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 120, 1);
+        var all = (await _host.GetJsonAsync("/api/history?minutes=1")).GetProperty("series").EnumerateArray();
+        Assert.Equal(0, all.Single(s => s.GetProperty("key").GetString() == "test.load").GetProperty("points").GetInt32());
 
         var sensors = await _host.GetJsonAsync("/api/debug/sensors");
         Assert.Contains(sensors.EnumerateArray(), s => s.GetProperty("name").GetString() == "CPU Total");

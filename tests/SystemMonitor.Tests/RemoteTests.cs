@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using SystemMonitor.Configuration;
 using SystemMonitor.Hardware;
+using SystemMonitor.Services;
 
 namespace SystemMonitor.Tests;
 
@@ -61,6 +62,20 @@ public sealed class RemoteTests : IAsyncLifetime
         var disk = Assert.Single(roots, h => h.Type == "storage");
         Assert.Equal(1.5 * 1024 * 1024, disk.Sensors.Single().Value);
         Assert.Empty(RemoteLhmSource.Parse("""{"Text":"Sensor","Children":[]}"""));
+    }
+
+    [Fact]
+    public async Task Concurrent_adds_get_distinct_ids()
+    {
+        var cfg = new AppConfig();
+        var tabs = new TabRegistry(cfg);
+        using var barrier = new Barrier(2);
+        var manager = new RemoteManagerService(cfg, tabs, new BroadcastService(tabs), new RuntimeInfo(),
+            (_, _) => { barrier.SignalAndWait(); return Task.FromResult(new ProbeResult(true, "ok")); });
+        for (var i = 0; i < 20; i++)
+            await Task.WhenAll(Task.Run(() => manager.AddAsync("a", "127.0.0.1:9")), Task.Run(() => manager.AddAsync("b", "127.0.0.1:9")));
+        await manager.StopAsync(default);
+        Assert.Equal(40, cfg.Remotes.Select(r => r.Id).Distinct().Count());
     }
 
     [Fact]

@@ -101,27 +101,28 @@ public sealed class PdhQuery : IDisposable
             ref bufSize, out itemCount, null);
         if (ret != PDH_MORE_DATA || bufSize <= 0) return list;
 
-        var buffer = new byte[bufSize];
+        // Pinned: the instance name pointers point into this buffer.
+        var buffer = GC.AllocateArray<byte>(bufSize, pinned: true);
         ret = PdhGetFormattedCounterArrayDouble(_counters[counterIndex], PDH_FMT_DOUBLE,
             ref bufSize, out itemCount, buffer);
         if (ret != 0) return list;
 
         // PDH_FMT_COUNTERVALUE_ITEM_W layout: UTF-16 string pointer, then the
-        // PDH_FMT_COUNTERVALUE (CStatus DWORD, padding, double value) —
-        // 24 bytes total on x64.
-        var itemSize = IntPtr.Size == 8 ? 24 : 16;
+        // PDH_FMT_COUNTERVALUE (CStatus DWORD, padding, double value), which is 8-byte
+        // aligned — 24 bytes total on x64 and x86 alike.
+        var itemSize = 24;
         for (var i = 0; i < itemCount; i++)
         {
-            // On x64 each item is 24 bytes: name pointer at 0, CStatus at 8, value at 16. For
-            // example, item 2 starts at byte 48.
+            // Each item is 24 bytes: name pointer at 0, CStatus at 8, value at 16. For example,
+            // item 2 starts at byte 48.
             var offset = i * itemSize;
             var namePtr = Marshal.ReadIntPtr(buffer, offset);
             if (namePtr == IntPtr.Zero) continue;
             var name = Marshal.PtrToStringUni(namePtr) ?? "";
-            var cstatus = BitConverter.ToInt32(buffer, offset + IntPtr.Size);
+            var cstatus = BitConverter.ToInt32(buffer, offset + 8);
             // Instances whose status is neither valid nor new are dropped, not reported as zero.
             if (cstatus != PDH_CSTATUS_VALID_DATA && cstatus != PDH_CSTATUS_NEW_DATA) continue;
-            var val = BitConverter.ToDouble(buffer, offset + IntPtr.Size + 8);
+            var val = BitConverter.ToDouble(buffer, offset + 16);
             if (double.IsNaN(val) || double.IsInfinity(val)) continue;
             list.Add(new Value { Instance = name, Double = val });
         }

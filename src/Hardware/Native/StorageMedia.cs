@@ -49,7 +49,8 @@ public static class StorageMedia
         using var s = new ManagementObjectSearcher(
             new ManagementScope(@"\\.\root\Microsoft\Windows\Storage"),
             new SelectQuery("SELECT DeviceId, MediaType, BusType, SpindleSpeed FROM MSFT_PhysicalDisk"));
-        foreach (var o in s.Get())
+        using var found = s.Get();
+        foreach (var o in found)
         {
             using (o)
             {
