@@ -101,9 +101,9 @@ public static class ConsoleWindow
     /// Returns the new visibility: true after a successful Show, false after hiding or when Show
     /// fails.
     /// </summary>
-    public static bool Toggle() => Visible ? Hide2() : Show();
+    public static bool Toggle() => Visible ? HideReturningFalse() : Show();
 
-    private static bool Hide2() { Hide(); return false; }
+    private static bool HideReturningFalse() { Hide(); return false; }
 
     private static void Rebind()
     {

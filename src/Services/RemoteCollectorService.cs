@@ -57,10 +57,10 @@ public sealed class RemoteCollectorService : BackgroundService
 
             // The rest of the one-second period is slept: a 300 ms poll waits 700 ms. An overrun
             // still waits 1 ms, so cancellation is observed.
-            var elapsed = (int)(interval.TotalMilliseconds - sw.ElapsedMilliseconds);
+            var remaining = (int)(interval.TotalMilliseconds - sw.ElapsedMilliseconds);
             try
             {
-                if (elapsed > 0) await Task.Delay(elapsed, ct);
+                if (remaining > 0) await Task.Delay(remaining, ct);
                 else await Task.Delay(1, ct);
             }
             catch (OperationCanceledException) { break; }

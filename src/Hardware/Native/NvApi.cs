@@ -156,9 +156,8 @@ public static class NvApi
         {
             // This is the handle buffer the driver fills. Only the first count entries are used.
             var handles = new IntPtr[64];
-            var count = 0;
-            var enum_ = GetDelegate<EnumGpusFn>(_enumPhysFn);
-            var ret = enum_(handles, out count);
+            var enumGpus = GetDelegate<EnumGpusFn>(_enumPhysFn);
+            var ret = enumGpus(handles, out var count);
             if (ret != 0 || count == 0) return list;
 
             for (var i = 0; i < count; i++)
