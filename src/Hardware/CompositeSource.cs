@@ -199,15 +199,14 @@ public sealed class CompositeSource : IHardwareSource
                 bool dup = lhmGpu.Sensors.Any(e => e.Type == s.Type && NamesEqual(e.Name, s.Name));
                 if (dup) continue;
 
-                var injectedSensor = new SensorDto
+                lhmGpu.Sensors.Add(new SensorDto
                 {
                     Identifier = $"/native/inject/gpu/{i++}",
                     Parent = lhmGpu.Identifier,
                     Name = s.Name,
                     Type = s.Type,
                     Value = s.Value,
-                };
-                lhmGpu.Sensors.Add(injectedSensor);
+                });
             }
         }
     }

@@ -85,7 +85,7 @@ public sealed class LibreHardwareSource : IHardwareSource
                     Parent = dto.Identifier,
                     Name = s.Name ?? "",
                     Type = s.SensorType.ToString(),
-                    Value = s.Value is null ? null : (double)s.Value.Value,
+                    Value = s.Value,
                 });
             }
             foreach (var sub in hw.SubHardware)

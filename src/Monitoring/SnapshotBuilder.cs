@@ -91,7 +91,7 @@ public sealed class SnapshotBuilder
         // Null readings are skipped, and the result is null rather than 0 when nothing is left.
         double? Avg(IEnumerable<FlatSensor> xs)
         {
-            var v = xs.Select(x => (double?)x.Value).Where(v => v.HasValue)
+            var v = xs.Select(x => x.Value).Where(v => v.HasValue)
                 .Select(v => v!.Value).ToList();
             return v.Count > 0 ? v.Average() : null;
         }
@@ -434,11 +434,10 @@ public sealed class SnapshotBuilder
                 s => SensorQuery.Is(s, "Data", SensorQuery.RxDataRead()));
             var dataWritten = sensors.FirstOrDefault(
                 s => SensorQuery.Is(s, "Data", SensorQuery.RxDataWritten()));
-            var nsTs = (double)ts;
             if (info.ReadRateBytesSec == null && dataRead is { Value: { } rdv })
-                info.ReadRateBytesSec = _rates.Rate(id + ":r", rdv, nsTs) is { } r ? r * 1_000_000_000 : null;
+                info.ReadRateBytesSec = _rates.Rate(id + ":r", rdv, ts) is { } r ? r * 1_000_000_000 : null;
             if (info.WriteRateBytesSec == null && dataWritten is { Value: { } wv })
-                info.WriteRateBytesSec = _rates.Rate(id + ":w", wv, nsTs) is { } w ? w * 1_000_000_000 : null;
+                info.WriteRateBytesSec = _rates.Rate(id + ":w", wv, ts) is { } w ? w * 1_000_000_000 : null;
 
             result.Add(info);
         }
@@ -474,7 +473,7 @@ public sealed class SnapshotBuilder
     /// Null only when both inputs are null; otherwise a missing side is treated as 0.
     /// </summary>
     private static double? Max(double? a, double? b) =>
-        a == null && b == null ? (double?)null : Math.Max(a ?? 0, b ?? 0);
+        a == null && b == null ? null : Math.Max(a ?? 0, b ?? 0);
 
     // --- Network -----------------------------------------------------------
 

@@ -68,8 +68,7 @@ public sealed class RemoteManagerService : IHostedService
     {
         var norm = NormalizeUrl(url, out var error);
         if (norm == null) return new ProbeResult(false, error!);
-        var result = await _probe(norm, ct);
-        return result;
+        return await _probe(norm, ct);
     }
 
     public async Task<(RemoteConfig? Remote, string? Error)> AddAsync(string? name, string url, CancellationToken ct = default)

@@ -267,7 +267,7 @@ public static class NvApi
                 if (fn(gpu, 0 /* SENSOR_INDEX core */, buf) != 0) return null;
                 var result = Marshal.PtrToStructure<NvThermalSettings>(buf);
                 // Only the first sensor is reported. A Count of zero yields null.
-                if (result.Count > 0) return (double)result.Sensors[0].CurrentTemp;
+                if (result.Count > 0) return result.Sensors[0].CurrentTemp;
             }
             finally { Marshal.FreeHGlobal(buf); }
         }

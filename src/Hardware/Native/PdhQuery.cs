@@ -82,7 +82,7 @@ public sealed class PdhQuery : IDisposable
         // The return status is ignored. Rate counters such as % Processor Time need two samples.
         // After only one sample, their items carry a non-valid status and are skipped below.
         PdhCollectQueryData(_query);
-        if (!_primed) _primed = true;
+        _primed = true;
     }
 
     public bool Primed => _primed;
@@ -94,11 +94,10 @@ public sealed class PdhQuery : IDisposable
         if (counterIndex >= _counters.Count || _counters[counterIndex] == IntPtr.Zero) return list;
 
         var bufSize = 0;
-        var itemCount = 0;
         // The first call passes no buffer to ask for the size. Any status other than PDH_MORE_DATA
         // yields an empty list.
         var ret = PdhGetFormattedCounterArrayDouble(_counters[counterIndex], PDH_FMT_DOUBLE,
-            ref bufSize, out itemCount, null);
+            ref bufSize, out var itemCount, null);
         if (ret != PDH_MORE_DATA || bufSize <= 0) return list;
 
         // Pinned: the instance name pointers point into this buffer.
