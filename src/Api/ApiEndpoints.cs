@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using SystemMonitor.Configuration;
+using SystemMonitor.Models;
 using SystemMonitor.Services;
 using SystemMonitor.Monitoring;
 
@@ -11,7 +12,7 @@ namespace SystemMonitor.Api;
 
 public static class ApiEndpoints
 {
-    public static void Map(Microsoft.AspNetCore.Builder.WebApplication app)
+    public static void Map(WebApplication app)
     {
         var cfg = app.Services.GetRequiredService<AppConfig>();
         TabRegistry tabs = app.Services.GetRequiredService<TabRegistry>();
@@ -148,9 +149,9 @@ public static class ApiEndpoints
 
         // ---- Typed values, newest snapshot (optional tab-scoped) ----
         app.MapGet("/api/system", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest, JsonOpts.Default));
-        app.MapGet("/api/cpu", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Cpu ?? new SystemMonitor.Models.CpuSnapshot(), JsonOpts.Default));
+        app.MapGet("/api/cpu", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Cpu ?? new CpuSnapshot(), JsonOpts.Default));
         app.MapGet("/api/gpu", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Gpus, JsonOpts.Default));
-        app.MapGet("/api/memory", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Memory ?? new SystemMonitor.Models.MemorySnapshot(), JsonOpts.Default));
+        app.MapGet("/api/memory", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Memory ?? new MemorySnapshot(), JsonOpts.Default));
         app.MapGet("/api/storage", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Storage, JsonOpts.Default));
         app.MapGet("/api/network", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Network, JsonOpts.Default));
         app.MapGet("/api/fans", (HttpRequest req) => Results.Json(ResolveTab(req).Bus.Latest.Fans, JsonOpts.Default));
@@ -248,7 +249,7 @@ public static class ApiEndpoints
         };
     }
 
-    public static object GameModePayload(Microsoft.AspNetCore.Builder.WebApplication app)
+    public static object GameModePayload(WebApplication app)
     {
         AppConfig cfg = app.Services.GetRequiredService<AppConfig>();
         GameModeService svc = app.Services.GetRequiredService<GameModeService>();
@@ -269,7 +270,7 @@ public static class ApiEndpoints
     /// <summary>Everything the Alerts section needs in one response. <paramref name="tabId"/> selects
     /// the tab the rule states (and `*` rules) resolve against; `knownMetrics` is built from the same
     /// tab's live snapshot.</summary>
-    public static object AlertsPayload(Microsoft.AspNetCore.Builder.WebApplication app, string? tabId = null)
+    public static object AlertsPayload(WebApplication app, string? tabId = null)
     {
         AlertService alerts = app.Services.GetRequiredService<AlertService>();
         TabRegistry tabs = app.Services.GetRequiredService<TabRegistry>();
@@ -294,7 +295,7 @@ public static class ApiEndpoints
         };
     }
 
-    public static object ConfigPayload(Microsoft.AspNetCore.Builder.WebApplication app)
+    public static object ConfigPayload(WebApplication app)
     {
         AppConfig cfg = app.Services.GetRequiredService<AppConfig>();
         TabRegistry tabs = app.Services.GetRequiredService<TabRegistry>();
@@ -310,7 +311,7 @@ public static class ApiEndpoints
             tabs = tabs.All().Select(t => new { id = t.Id, name = t.Name, kind = t.Kind, url = remotes.UrlOf(t.Id), online = IsOnline(t) }),
             elevated = runtime.Elevated,
             gameMode = GameModePayload(app),
-            version = typeof(SystemMonitor.Api.ApiEndpoints).Assembly.GetName().Version?.ToString(3),
+            version = typeof(ApiEndpoints).Assembly.GetName().Version?.ToString(3),
             libreHardwareMonitor = LibreHardwareLibVersion(),
             debug = cfg.Debug,
         };

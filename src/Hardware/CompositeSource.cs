@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using SystemMonitor.Hardware.Native;
 using SystemMonitor.Services;
 
@@ -103,8 +104,8 @@ public sealed class CompositeSource : IHardwareSource
         // map of only one kind leaves names unchanged.
         if (map is { Count: > 0 } && map.Any(c => c.Item2 > 0) && map.Any(c => c.Item2 == 0))
         {
-            var coreRx = new System.Text.RegularExpressions.Regex(
-                @"^cpu\s*core\s*#(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var coreRx = new Regex(
+                @"^cpu\s*core\s*#(\d+)", RegexOptions.IgnoreCase);
             foreach (var s in lhmCpu.Sensors.Where(s => s.Type == "Load"))
             {
                 var m = coreRx.Match(s.Name);
@@ -122,14 +123,14 @@ public sealed class CompositeSource : IHardwareSource
 
         // Only sensors with a value count, so an LHM sensor that exists but reads null still lets
         // the native one in.
-        bool HasSensor(string type, System.Text.RegularExpressions.Regex? rx = null) =>
+        bool HasSensor(string type, Regex? rx = null) =>
             lhmCpu.Sensors.Any(
                 s => s.Type == type && s.Value.HasValue && (rx is null || rx.IsMatch(s.Name)));
 
         // Runs after the renaming. "P-Core #1" and "E-Core #1" still match core\s*#.
-        bool hasCore = HasSensor("Load", new System.Text.RegularExpressions.Regex(@"core\s*#", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
-        bool hasTotal = HasSensor("Load", new System.Text.RegularExpressions.Regex("total", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
-        bool hasClock = HasSensor("Clock", new System.Text.RegularExpressions.Regex("core", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+        bool hasCore = HasSensor("Load", new Regex(@"core\s*#", RegexOptions.IgnoreCase));
+        bool hasTotal = HasSensor("Load", new Regex("total", RegexOptions.IgnoreCase));
+        bool hasClock = HasSensor("Clock", new Regex("core", RegexOptions.IgnoreCase));
 
         // Shared by load and clock injection, so clock identifiers continue after the last load
         // number, e.g. 3 loads give clocks 3, 4, ...
@@ -258,7 +259,7 @@ public sealed class CompositeSource : IHardwareSource
     {
         // Matches "/nvme/1" → 1, "/hdd/0" → 0 and "/pd/0" → 0, so LHM and native disks pair by
         // number alone.
-        var m = System.Text.RegularExpressions.Regex.Match(identifier, @"(?:hdd|nvme|pd)/(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var m = Regex.Match(identifier, @"(?:hdd|nvme|pd)/(\d+)", RegexOptions.IgnoreCase);
         return m.Success && int.TryParse(m.Groups[1].Value, out var n) ? n : -1;
     }
 

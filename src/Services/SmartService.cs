@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Management;
 using System.Runtime.Versioning;
 using SystemMonitor.Hardware.Smart;
 using SystemMonitor.Models;
@@ -190,11 +191,11 @@ public sealed class SmartService
     {
         var result = new Dictionary<int, AtaDrive>();
         var drives = new List<(int Index, string PnpId, string? Serial)>();
-        using (var mo = new System.Management.ManagementObjectSearcher(
+        using (var mo = new ManagementObjectSearcher(
                    "SELECT Index, PNPDeviceID, SerialNumber FROM Win32_DiskDrive"))
         {
             using var found = mo.Get();
-            foreach (System.Management.ManagementObject d in found.Cast<System.Management.ManagementObject>())
+            foreach (ManagementObject d in found)
             {
                 using (d)
                 {
@@ -253,11 +254,11 @@ public sealed class SmartService
         var result = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            using var searcher = new System.Management.ManagementObjectSearcher(
-                new System.Management.ManagementScope(@"\\.\root\WMI"),
-                new System.Management.SelectQuery($"SELECT * FROM {wmiClass}"));
+            using var searcher = new ManagementObjectSearcher(
+                new ManagementScope(@"\\.\root\WMI"),
+                new SelectQuery($"SELECT * FROM {wmiClass}"));
             using var results = searcher.Get();
-            foreach (System.Management.ManagementObject o in results.Cast<System.Management.ManagementObject>())
+            foreach (ManagementObject o in results)
             {
                 using (o)
                 {
@@ -268,7 +269,7 @@ public sealed class SmartService
                 }
             }
         }
-        catch (System.Management.ManagementException ex) { AppLog.Debug($"{wmiClass}: {ex.Message}"); }
+        catch (ManagementException ex) { AppLog.Debug($"{wmiClass}: {ex.Message}"); }
         catch (UnauthorizedAccessException) { AppLog.Debug($"{wmiClass}: access denied (нужны права администратора)"); }
         return result;
     }
@@ -279,11 +280,11 @@ public sealed class SmartService
         var result = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            using var searcher = new System.Management.ManagementObjectSearcher(
-                new System.Management.ManagementScope(@"\\.\root\WMI"),
-                new System.Management.SelectQuery("SELECT * FROM MSStorageDriver_FailurePredictStatus"));
+            using var searcher = new ManagementObjectSearcher(
+                new ManagementScope(@"\\.\root\WMI"),
+                new SelectQuery("SELECT * FROM MSStorageDriver_FailurePredictStatus"));
             using var results = searcher.Get();
-            foreach (System.Management.ManagementObject o in results.Cast<System.Management.ManagementObject>())
+            foreach (ManagementObject o in results)
             {
                 using (o)
                 {
